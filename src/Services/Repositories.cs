@@ -1,0 +1,21 @@
+using System.Net.Http;
+using System.Security.Cryptography;
+using System.Windows;
+using Microsoft.Win32;
+using Newtonsoft.Json;
+using PdfSharp.Drawing;
+using PdfSharp.Pdf;
+using BelbeZa.Haushaltsplan.Models;
+using BelbeZa.Haushaltsplan.Security;
+
+namespace BelbeZa.Haushaltsplan.Services
+{
+    /// <summary>
+    /// Plan, actual and variance views of the same report.
+    /// </summary>
+    public enum ReportMode { Plan, Ist, Abweichung }
+    /// <summary>
+    /// Member order sets the underlying values 0 to 3.
+    /// </summary>
+    public enum ChartShapeKind { Rectangle, Text, Line, Pie }
+}

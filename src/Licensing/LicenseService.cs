@@ -54,6 +54,9 @@ namespace BelbeZa.Haushaltsplan.Licensing
         }
     }
 
+    /// <summary>What the user may do now: work within the trial or licence, or only read after either ended.</summary>
+    public enum LicenseMode { Trial, Licensed, TrialExpired, LicenseExpired }
+
     /// <summary>Verifies an RSA-signed license file bound to this installation.
     /// Every installation gets a 90-day trial. A license keeps working until its own
     /// ValidUntil; after that a clear message points the user to renewal.</summary>
@@ -439,6 +442,13 @@ namespace BelbeZa.Haushaltsplan.Licensing
                 }
             }
         }
+    }
+
+    /// <summary>One place that keeps a copy of the signed trial record; null or empty when never written.</summary>
+    public interface ITrialStore
+    {
+        string Read();
+        void Write(string value);
     }
 
     public sealed class FileTrialStore : ITrialStore

@@ -36,14 +36,4 @@ namespace BelbeZa.Haushaltsplan.Services
         }
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture) { throw new NotSupportedException(); }
     }
-
-    public sealed class ChartShape
-    {
-        public ChartShapeKind Kind;
-        public double X, Y, Width, Height, StartAngle, SweepAngle;
-        public string Text;
-        public bool Bold;
-        public double FontSize = 16;
-        public string Color = "#172B42";
-    }
 }

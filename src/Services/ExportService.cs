@@ -97,7 +97,7 @@ namespace BelbeZa.Haushaltsplan.Services
             foreach(var shape in ChartLayout.Build(report))
             {
                 int rgb=System.Convert.ToInt32(shape.Color.Substring(1),16);XColor color=XColor.FromArgb(rgb>>16&255,rgb>>8&255,rgb&255);var brush=new XSolidBrush(color);
-                if(shape.Kind==ChartShapeKind.Bar)g.DrawRectangle(brush,shape.X,shape.Y,shape.Width,shape.Height);
+                if(shape.Kind==ChartShapeKind.Rectangle)g.DrawRectangle(brush,shape.X,shape.Y,shape.Width,shape.Height);
                 else if(shape.Kind==ChartShapeKind.Line)g.DrawLine(new XPen(color,1),shape.X,shape.Y,shape.X+shape.Width,shape.Y+shape.Height);
                 else if(shape.Kind==ChartShapeKind.Text)g.DrawString(shape.Text,new XFont("Arial",shape.FontSize,shape.Bold?XFontStyleEx.Bold:XFontStyleEx.Regular),brush,new XRect(shape.X,shape.Y,1000-shape.X,34),XStringFormats.TopLeft);
                 else if(shape.SweepAngle>=359.999999)g.DrawEllipse(brush,shape.X,shape.Y,shape.Width,shape.Height);

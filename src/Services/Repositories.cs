@@ -1,12 +1,10 @@
 using System.Net.Http;
 using System.Security.Cryptography;
-using System.Windows;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using PdfSharp.Drawing;
 using PdfSharp.Pdf;
 using BelbeZa.Haushaltsplan.Models;
-using BelbeZa.Haushaltsplan.Security;
 
 namespace BelbeZa.Haushaltsplan.Services
 {

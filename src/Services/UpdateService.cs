@@ -9,12 +9,6 @@ using System.Threading.Tasks;
 using Newtonsoft.Json;
 namespace BelbeZa.Haushaltsplan.Services;
 
-/// <summary>Angaben eines Update-Manifests samt Ergebnis des Versionsvergleichs.</summary>
-public sealed class UpdateInfo
-{
- public string Version{get;set;} public string DownloadUrl{get;set;} public string Sha256{get;set;} public string ReleaseNotes{get;set;}
- [JsonIgnore]public bool Available{get;set;} [JsonIgnore]public string Message{get;set;}
-}
 public static class UpdateService
 {
  /// <summary>

@@ -14,6 +14,7 @@ namespace BelbeZa.Haushaltsplan.Tests
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Home, "config"));
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Home, "data"));
             GlobalFontSettings.FontResolver = new Stubs.ArialFontResolver();
+            AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { Directory.Delete(Home, true); } catch (IOException) { } };
         }
 
         /// <summary>A new empty folder below the run's temporary one.</summary>

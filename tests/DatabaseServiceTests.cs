@@ -33,6 +33,11 @@ namespace BelbeZa.Haushaltsplan.Tests
             // Once the first instance is gone, the file opens again and the catalogue is not seeded twice.
             using (var again = await OpenAsync(path))
                 Assert.Equal(154, (await again.GetPositionsAsync()).Count);
+            // A file without tables, as a first start that failed before its migration leaves it, gets the schema.
+            string empty = Path.Combine(TestSetup.Folder(), "leer.db");
+            File.WriteAllBytes(empty, Array.Empty<byte>());
+            using (var created = await OpenAsync(empty))
+                Assert.Equal("Standard", Assert.Single(await created.GetProfilesAsync()).Name);
         }
 
         [Fact]

@@ -66,7 +66,9 @@ namespace BelbeZa.Haushaltsplan.Data
     {
      using(var probe=Open())
      {
-      ValidateShape(probe);
+      // A file without any tables (zero bytes, or left by a first start that failed before the
+      // migration committed) is set up like a new one; any other file must have the known shape.
+      if(Convert.ToInt32(Scalar(probe,"SELECT COUNT(*) FROM sqlite_master WHERE type='table'"))>0)ValidateShape(probe);
       int versionBefore=Convert.ToInt32(Scalar(probe,"PRAGMA user_version"));
       // A newer schema is refused before WAL mode or migration could touch the file.
       if(versionBefore>SchemaVersion)throw new InvalidOperationException("Die Datenbank stammt aus einer neueren Programmversion.");

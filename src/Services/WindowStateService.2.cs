@@ -17,7 +17,7 @@ public static class WindowStateService
         try
         {
             using RegistryKey? key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Cryptography");
-            id = Convert.ToString(key?.GetValue("MachineGuid")) ?? id;
+            id = key?.GetValue("MachineGuid")?.ToString() ?? id;
         }
         catch { }
         using SHA256 sha = SHA256.Create();
@@ -45,7 +45,7 @@ public static class WindowStateService
             }
             if (App.Settings.Ini.ReadInt(section, "Maximized", 0) == 1) window.WindowState = WindowState.Maximized;
         }
-        window.Closed += (_, _) =>
+        window.Closing += (_, _) =>
         {
             try
             {

@@ -18,7 +18,7 @@ public static class WindowStateService
  {
   var raw=Environment.MachineName;
   // Any registry error keeps the machine name as the input.
-  try{using var key=Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Cryptography");raw=Convert.ToString(key?.GetValue("MachineGuid"))??raw;}catch{}
+  try{using var key=Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Cryptography");raw=key?.GetValue("MachineGuid")?.ToString()??raw;}catch{}
   using var sha=SHA256.Create();return BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(raw+Environment.OSVersion.VersionString))).Replace("-","").Substring(0,16);
  }
  public static void Attach(Window window,string name)
@@ -36,8 +36,9 @@ public static class WindowStateService
    if(bounds.Contains(new Point(left+50,top+25))){window.WindowStartupLocation=WindowStartupLocation.Manual;window.Left=left;window.Top=top;window.Width=width;window.Height=height;}
   }
   if(!reset&&App.Settings.Ini.ReadInt(section,"Maximized",0)==1)window.WindowState=WindowState.Maximized;
-  // RestoreBounds keeps the normal size while maximized. Empty bounds are not saved.
-  window.Closed+=(_,__)=>{try{var b=window.RestoreBounds;if(b.IsEmpty)return;Write(section,"Left",b.Left);Write(section,"Top",b.Top);Write(section,"Width",b.Width);Write(section,"Height",b.Height);App.Settings.Ini.Write(section,"Maximized",window.WindowState==WindowState.Maximized?"1":"0");}catch(Exception ex){Log.Error("Fensterposition",ex);}};
+  // RestoreBounds keeps the normal size while maximized; it is read while closing, because after
+  // Closed it is empty. Empty bounds are not saved.
+  window.Closing+=(_,__)=>{try{var b=window.RestoreBounds;if(b.IsEmpty)return;Write(section,"Left",b.Left);Write(section,"Top",b.Top);Write(section,"Width",b.Width);Write(section,"Height",b.Height);App.Settings.Ini.Write(section,"Maximized",window.WindowState==WindowState.Maximized?"1":"0");}catch(Exception ex){Log.Error("Fensterposition",ex);}};
  }
  /// <summary>
  /// Invariant culture keeps "12.5" readable under German settings. NaN and infinity count as

@@ -83,9 +83,10 @@ public sealed class SettingsWindow : Window
             if(Directory.Exists(path))throw new InvalidOperationException("Der Datenbankpfad muss eine Datei bezeichnen.");
             // An empty URL skips the HTTPS check and is stored as empty.
             if(!string.IsNullOrWhiteSpace(_url.Text))UpdateService.RequireHttps(_url.Text.Trim());
+            string backup=NormalizeFolder(_backup.Text), export=NormalizeFolder(_export.Text);
             // All values are assigned only after every check has passed, so a rejected input never
             // leaves Settings partly updated.
-            Settings.DatabasePath=path; Settings.AutoBackup=_automatic.IsChecked==true; Settings.BackupRetention=retention; Settings.BackupDirectory=NormalizeFolder(_backup.Text); Settings.ExportDirectory=NormalizeFolder(_export.Text); Settings.Theme=Convert.ToString(_theme.SelectedItem??"Light")!; Settings.Accent=Convert.ToString(_accent.SelectedItem??"Blue")!; Settings.UpdateUrl=_url.Text.Trim(); Settings.CheckAtStartup=_checkUpdates.IsChecked==true; DialogResult=true;
+            Settings.DatabasePath=path; Settings.AutoBackup=_automatic.IsChecked==true; Settings.BackupRetention=retention; Settings.BackupDirectory=backup; Settings.ExportDirectory=export; Settings.Theme=Convert.ToString(_theme.SelectedItem??"Light")!; Settings.Accent=Convert.ToString(_accent.SelectedItem??"Blue")!; Settings.UpdateUrl=_url.Text.Trim(); Settings.CheckAtStartup=_checkUpdates.IsChecked==true; DialogResult=true;
         }catch(Exception ex){MessageBox.Show(this,ex.Message,"Einstellungen prüfen",MessageBoxButton.OK,MessageBoxImage.Warning);}
     }
     /// <summary>

@@ -1,11 +1,3 @@
-using System.Net.Http;
-using System.Security.Cryptography;
-using Microsoft.Win32;
-using Newtonsoft.Json;
-using PdfSharp.Drawing;
-using PdfSharp.Pdf;
-using BelbeZa.Haushaltsplan.Models;
-
 namespace BelbeZa.Haushaltsplan.Services
 {
     /// <summary>

@@ -81,7 +81,7 @@ namespace BelbeZa.Haushaltsplan.Services
                     using var stream = new MemoryStream(chartPng);
                     // The picture is anchored at A8 and sized 1000 by 530 pixels, matching the
                     // print area A1:O36 that is fitted onto one page.
-                    chart.AddPicture(stream).MoveTo(chart.Cell(8,1)).WithSize(1000,530);
+                    chart.AddPicture(stream).MoveTo(chart.Cell(8,1)).WithSize((int)ChartLayout.Width,(int)ChartLayout.Height);
                 }
                 chart.PageSetup.PageOrientation=XLPageOrientation.Landscape;chart.PageSetup.PaperSize=XLPaperSize.A4Paper;
                 chart.PageSetup.FitToPages(1,1);chart.PageSetup.PrintAreas.Add("A1:O36");
@@ -99,7 +99,7 @@ namespace BelbeZa.Haushaltsplan.Services
                 int rgb=System.Convert.ToInt32(shape.Color.Substring(1),16);XColor color=XColor.FromArgb(rgb>>16&255,rgb>>8&255,rgb&255);var brush=new XSolidBrush(color);
                 if(shape.Kind==ChartShapeKind.Rectangle)g.DrawRectangle(brush,shape.X,shape.Y,shape.Width,shape.Height);
                 else if(shape.Kind==ChartShapeKind.Line)g.DrawLine(new XPen(color,1),shape.X,shape.Y,shape.X+shape.Width,shape.Y+shape.Height);
-                else if(shape.Kind==ChartShapeKind.Text)g.DrawString(shape.Text,new XFont("Arial",shape.FontSize,shape.Bold?XFontStyleEx.Bold:XFontStyleEx.Regular),brush,new XRect(shape.X,shape.Y,1000-shape.X,34),XStringFormats.TopLeft);
+                else if(shape.Kind==ChartShapeKind.Text)g.DrawString(shape.Text,new XFont("Arial",shape.FontSize,shape.Bold?XFontStyleEx.Bold:XFontStyleEx.Regular),brush,new XRect(shape.X,shape.Y,ChartLayout.Width-shape.X,34),XStringFormats.TopLeft);
                 else if(shape.SweepAngle>=359.999999)g.DrawEllipse(brush,shape.X,shape.Y,shape.Width,shape.Height);
                 else g.DrawPie(brush,shape.X,shape.Y,shape.Width,shape.Height,shape.StartAngle,shape.SweepAngle);
             }
@@ -119,7 +119,7 @@ namespace BelbeZa.Haushaltsplan.Services
                  // Scaling maps the 1000-unit chart space onto the page width minus two 28 pt
                  // margins; on A4 landscape (842 pt) that is 786/1000. Save and Restore keep the
                  // transform off the footer.
-                 var graphics=g.Save();g.TranslateTransform(28,99);g.ScaleTransform((firstPage.Width.Point-56)/1000);DrawCharts(g,report);g.Restore(graphics);
+                 var graphics=g.Save();g.TranslateTransform(28,99);g.ScaleTransform((firstPage.Width.Point-56)/ChartLayout.Width);DrawCharts(g,report);g.Restore(graphics);
                  g.DrawString("Seite 1 / "+total+" · BelbeZa Haushaltsplan",meta,XBrushes.Gray,new XRect(28,firstPage.Height.Point-28,785,14),XStringFormats.TopLeft);}
                 foreach(var pageInfo in pages)
                 {

@@ -1,5 +1,4 @@
 using System;
-using System.Globalization;
 using System.Windows;
 using System.Windows.Media;
 using BelbeZa.Haushaltsplan.Services;
@@ -32,7 +31,7 @@ public sealed class ChartView : FrameworkElement
                     break;
                 case ChartShapeKind.Text:
                     var typeface = new Typeface(new FontFamily("Segoe UI"), FontStyles.Normal, shape.Bold ? FontWeights.Bold : FontWeights.Normal, FontStretches.Normal);
-                    context.DrawText(new FormattedText(shape.Text, CultureInfo.GetCultureInfo("de-DE"), FlowDirection.LeftToRight, typeface, shape.FontSize, brush, pixelsPerDip), new Point(shape.X, shape.Y));
+                    context.DrawText(new FormattedText(shape.Text, Models.Money.German, FlowDirection.LeftToRight, typeface, shape.FontSize, brush, pixelsPerDip), new Point(shape.X, shape.Y));
                     break;
                 case ChartShapeKind.Line:
                     context.DrawLine(new Pen(brush, 1), new Point(shape.X, shape.Y), new Point(shape.X + shape.Width, shape.Y + shape.Height));

@@ -193,7 +193,7 @@ namespace BelbeZa.Haushaltsplan.Licensing
             {
                 switch (Mode)
                 {
-                    case LicenseMode.Trial: return "Testphase · noch " + Days(DaysLeft) + " (bis " + Date(Trial.EndUtc) + ") · bis zu " + 50 + " Haushalte";
+                    case LicenseMode.Trial: return "Testphase · noch " + Days(DaysLeft) + " (bis " + Date(Trial.EndUtc) + ") · bis zu " + TrialService.Households + " Haushalte";
                     case LicenseMode.Licensed: return "Freigeschaltet · " + Households(Current.MaxProfiles) + " · " + (Current.ValidUntil.HasValue ? "gültig bis " + Date(Current.ValidUntil.Value) : "unbefristet") + (string.IsNullOrEmpty(Current.CustomerId) ? "" : " · Kunden-Nr. " + Current.CustomerId);
                     case LicenseMode.LicenseExpired: return "Lizenz abgelaufen am " + Date(Current.ValidUntil.Value) + " · nur Lesen – bitte verlängern";
                     default: return Trial.ClockRollback ? "Testphase unterbrochen: Das Systemdatum liegt vor der letzten Nutzung · nur Lesen" : "Testphase abgelaufen · nur Lesen – bitte freischalten";
@@ -209,7 +209,7 @@ namespace BelbeZa.Haushaltsplan.Licensing
                 // clock-rollback text takes precedence over the plain trial-expiry text.
                 if (Mode == LicenseMode.LicenseExpired) return "Ihre Lizenz ist am " + Date(Current.ValidUntil.Value) + " abgelaufen.\n\nIhre Haushalte und Buchungen bleiben vollständig erhalten. Sie können sie weiterhin ansehen, auswerten, drucken, exportieren und sichern. Änderungen sind erst nach der Verlängerung wieder möglich.\n\nBei laufendem Abo erhalten Sie die verlängerte Lizenzdatei per E-Mail – importieren Sie sie im folgenden Fenster.";
                 if (Trial.ClockRollback) return "Das Systemdatum liegt vor dem Datum der letzten Nutzung. Bitte prüfen Sie Datum und Uhrzeit von Windows.\n\nBis dahin sind Ihre Daten nur lesbar. Mit einer Lizenz können Sie sofort weiterarbeiten.";
-                return "Ihre kostenlose Testphase von " + 90 + " Tagen ist abgelaufen.\n\nIhre Haushalte und Buchungen bleiben vollständig erhalten. Sie können sie weiterhin ansehen, auswerten, drucken, exportieren und sichern. Zum Weiterarbeiten schalten Sie den Haushaltsplan im folgenden Fenster frei – bezahlen Sie bequem mit PayPal oder Kreditkarte.";
+                return "Ihre kostenlose Testphase von " + TrialService.Days + " Tagen ist abgelaufen.\n\nIhre Haushalte und Buchungen bleiben vollständig erhalten. Sie können sie weiterhin ansehen, auswerten, drucken, exportieren und sichern. Zum Weiterarbeiten schalten Sie den Haushaltsplan im folgenden Fenster frei – bezahlen Sie bequem mit PayPal oder Kreditkarte.";
             }
         }
         /// <summary>Reminder text when the active access is close to its end. Remembers the last

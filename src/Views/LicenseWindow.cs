@@ -166,7 +166,7 @@ namespace BelbeZa.Haushaltsplan.Views
             var license = App.License;
             _headline.Text = license.Status;
             string text;
-            switch(license.Mode){case LicenseMode.Trial:text="Während der Testphase nutzen Sie alle Funktionen mit bis zu "+50+" Haushalten. Danach bleiben Ihre Daten lesbar, druckbar und exportierbar; zum Weiterarbeiten genügt die Freischaltung.";break;
+            switch(license.Mode){case LicenseMode.Trial:text="Während der Testphase nutzen Sie alle Funktionen mit bis zu "+TrialService.Households+" Haushalten. Danach bleiben Ihre Daten lesbar, druckbar und exportierbar; zum Weiterarbeiten genügt die Freischaltung.";break;
                 case LicenseMode.TrialExpired:text=license.Trial.ClockRollback?"Bitte prüfen Sie Datum und Uhrzeit von Windows. Ihre Daten sind bis dahin nur lesbar.":"Ihre Daten bleiben vollständig erhalten und lesbar. Zum Weiterarbeiten jetzt kaufen und die Lizenzdatei importieren.";break;
                 case LicenseMode.LicenseExpired:text="Ihre Daten bleiben vollständig erhalten und lesbar. Bei laufendem Abo erhalten Sie die verlängerte Lizenzdatei per E-Mail – bitte importieren.";break;
                 default:text="";break;}

@@ -265,8 +265,7 @@ public partial class MainWindow : Window
         await RunAsync(async () =>
         {
             if (!await EnsureSavedAsync()) return;
-            var report = new ReportWindow(_vm.Profile, _vm.Month, yearly) { Owner = this };
-            report.ShowDialog();
+            new ReportWindow(_vm.Profile, _vm.Month, yearly) { Owner = this }.ShowDialog();
         });
     }
 
@@ -331,7 +330,7 @@ public partial class MainWindow : Window
     {
         await RunAsync(async () => {
             if (!await EnsureSavedAsync()) return;
-            var store = new Licensing.CustomerStore(); var dialog = new PersonalDataWindow(store, store.Load()) { Owner = this }; dialog.ShowDialog();
+            var store = new Licensing.CustomerStore(); new PersonalDataWindow(store, store.Load()) { Owner = this }.ShowDialog();
         });
     }
 
@@ -339,7 +338,7 @@ public partial class MainWindow : Window
     {
         await RunAsync(async () => {
             if (!await EnsureSavedAsync()) return;
-            var window = new LicenseWindow { Owner = this }; window.ShowDialog(); _vm.RefreshLicense();
+            new LicenseWindow { Owner = this }.ShowDialog(); _vm.RefreshLicense();
         });
     }
 
@@ -395,7 +394,7 @@ public partial class MainWindow : Window
     }
 
     private void OnHelp(object sender, RoutedEventArgs e) => HelpService.Show(this, _vm.IsOverview ? "Start" : "Erfassung");
-    private void OnAbout(object sender, RoutedEventArgs e) { var about = new AboutWindow { Owner = this }; about.ShowDialog(); }
+    private void OnAbout(object sender, RoutedEventArgs e) { new AboutWindow { Owner = this }.ShowDialog(); }
     private void OnExit(object sender, RoutedEventArgs e) => Close();
 
     /// <summary>

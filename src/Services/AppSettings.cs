@@ -34,7 +34,7 @@ namespace BelbeZa.Haushaltsplan.Services
                 ? DefaultActivationUrl : value;
         }
 
-        public BelbeZa.Haushaltsplan.Data.IniHelper Ini { get; private set; }
+        public IniHelper Ini { get; private set; }
 
         public static AppSettings Load()
         {
@@ -49,7 +49,7 @@ namespace BelbeZa.Haushaltsplan.Services
                 var source = File.Exists(legacy) ? legacy : app;
                 File.WriteAllText(path, File.Exists(source) ? File.ReadAllText(source) : "; RM-Collection Haushaltsplan\r\n", System.Text.Encoding.Unicode);
             }
-            var ini = new BelbeZa.Haushaltsplan.Data.IniHelper(path);
+            var ini = new IniHelper(path);
             // Runs once per file. An existing update URL is kept; only an empty one is filled in,
             // and then the startup check is switched on with it.
             if (ini.ReadInt("Update", "ConfigurationVersion", 0) < 1)
@@ -101,7 +101,7 @@ namespace BelbeZa.Haushaltsplan.Services
             try
             {
                 if (File.Exists(Ini.FilePath)) File.Copy(Ini.FilePath, temp);
-                var ini = new BelbeZa.Haushaltsplan.Data.IniHelper(temp);
+                var ini = new IniHelper(temp);
                 ini.Write("Database", "DbPath", DatabasePath); ini.Write("Database", "AutoBackup", AutoBackup ? "1" : "0"); ini.Write("Database", "BackupDir", BackupDirectory);
                 ini.Write("Database", "BackupRetention", BackupRetention.ToString()); ini.Write("Reports", "DefaultExportDir", ExportDirectory);
                 ini.Write("General", "Theme", Theme); ini.Write("General", "AccentColor", Accent); ini.Write("Update", "UpdateCheckUrl", UpdateUrl);

@@ -148,7 +148,7 @@ namespace BelbeZa.Haushaltsplan.Services
                         // beyond that is clipped.
                         formatter.DrawString(line.Label, line.Summary ? bold : regular, XBrushes.Black, new XRect(left + 4, y + 2, labelWidth - 8, 23));
                         for (int i = 0; i < pageInfo.ColumnCount; i++)
-                            g.DrawString(line.Values[pageInfo.ColumnStart+i].ToString("N2", BelbeZa.Haushaltsplan.Models.Money.German) + " €", line.Summary ? bold : regular, XBrushes.Black, new XRect(left + labelWidth + i * colWidth, y, colWidth - 4, 24), XStringFormats.CenterRight);
+                            g.DrawString(line.Values[pageInfo.ColumnStart+i].ToString("N2", Money.German) + " €", line.Summary ? bold : regular, XBrushes.Black, new XRect(left + labelWidth + i * colWidth, y, colWidth - 4, 24), XStringFormats.CenterRight);
                         g.DrawLine(XPens.LightGray, left, y + 24, left + right, y + 24);
                         y += 24;
                     }

@@ -13,9 +13,9 @@ public static class UpdateInstaller
   // Every check runs before any file is written, so a bad hash, missing backup or malformed
   // version leaves no install folder behind.
   UpdateService.Verify(installer,hash);
-  if(!System.IO.File.Exists(backup))throw new IOException("Die Sicherung vor dem Update fehlt. Installation abgebrochen.");
+  if(!File.Exists(backup))throw new IOException("Die Sicherung vor dem Update fehlt. Installation abgebrochen.");
   // Parsed only to reject a malformed version. The result is discarded.
-  _=System.Version.Parse(version);
+  _=Version.Parse(version);
   // Each call gets a fresh folder beside the setup, so repeated attempts never share a script, job
   // file or ready marker.
   var folder=Path.Combine(Path.GetDirectoryName(Path.GetFullPath(installer))!,"Install_"+Guid.NewGuid().ToString("N"));Directory.CreateDirectory(folder);
@@ -23,10 +23,10 @@ public static class UpdateInstaller
   using(var s=typeof(UpdateInstaller).Assembly.GetManifestResourceStream("BelbeZa.UpdateInstall.ps1"))
   {
   if(s==null)throw new InvalidOperationException("Der Updatehelfer fehlt in der Anwendung.");
-  using(var f=System.IO.File.Create(script))s.CopyTo(f);
+  using(var f=File.Create(script))s.CopyTo(f);
   }
   // The job file is written without a byte-order mark.
-  System.IO.File.WriteAllText(job,JsonConvert.SerializeObject(new{ParentId=Process.GetCurrentProcess().Id,Installer=Path.GetFullPath(installer),Exe=System.Reflection.Assembly.GetExecutingAssembly().Location,ExpectedHash=hash,ExpectedVersion=version,BackupFile=Path.GetFullPath(backup),ReadyFile=ready}),new System.Text.UTF8Encoding(false));
+  File.WriteAllText(job,JsonConvert.SerializeObject(new{ParentId=Process.GetCurrentProcess().Id,Installer=Path.GetFullPath(installer),Exe=Assembly.GetExecutingAssembly().Location,ExpectedHash=hash,ExpectedVersion=version,BackupFile=Path.GetFullPath(backup),ReadyFile=ready}),new System.Text.UTF8Encoding(false));
   using(var check=Process.Start(StartInfo(script,job,true)!)!)
   {
    // Reading stderr starts before waiting, so a full error pipe cannot stall the verify pass.
@@ -40,7 +40,7 @@ public static class UpdateInstaller
   using(var helper=Process.Start(StartInfo(script,job,false)!)!)
   {
    var timer=Stopwatch.StartNew();
-   while(!System.IO.File.Exists(ready))
+   while(!File.Exists(ready))
    {
     if(helper.HasExited)throw new InvalidOperationException("Der Updatehelfer konnte nicht gestartet werden. Protokoll: "+folder);
     if(timer.Elapsed>TimeSpan.FromSeconds(60)){helper.Kill();throw new TimeoutException("Der Updatehelfer ist nicht bereit. Die Anwendung bleibt geöffnet.");}
